@@ -1,0 +1,8 @@
+namespace CLPrintMini
+{
+    public enum LogLevel
+    {
+        All,
+        Debug
+    }
+}
