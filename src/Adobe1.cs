@@ -112,10 +112,12 @@ namespace CLPrintMini
             object[] fileToPrint = new object[] { FileToPrint, FitAdobe, _printFromPage, _printToPage };
             string str = string.Format(format, fileToPrint);
             Program.TraceInfo(MsgConst.Msg_VariableAndValue + str, LogLevel.Debug);
-            // Without a file name, nothing is printed, and no monitor or timer is started.
+            // Without a file name, nothing is printed, and no monitor or timer is started. The form
+            // closes once Load has returned.
             if (string.IsNullOrEmpty(FileToPrint))
             {
                 Program.TraceInfo(MsgConst.Msg_BadFileName, LogLevel.All);
+                BeginInvoke(new RunEndTestCallback(runEndTest), new object[] { false });
                 return;
             }
             // Creates a new monitor on every load, replacing any value assigned through Pmon.
