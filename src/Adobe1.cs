@@ -24,6 +24,8 @@ namespace CLPrintMini
 
         private bool HasPrintFinished = false;
 
+        private object printFinishedLock = new object();
+
         private IContainer components;
 
         private AxAcroPDF pdfPrinter;
@@ -199,10 +201,9 @@ namespace CLPrintMini
             // When the tracked job is no longer in the printer's queue, it counts as finished,
             // whether it printed or was deleted. This catches completions that no monitor event
             // reported.
-            if (!monitor.DoesPrinterContainsMonitoredJob(PrinterName, JobInfo))
+            if (!monitor.DoesPrinterContainsMonitoredJob(PrinterName, JobInfo) && SetPrintFinished())
             {
                 Program.TraceInfo(MsgConst.Msg_PrinterFound, LogLevel.All);
-                HasPrintFinished = true;
                 monitor.RemovePrinter(PrinterName);
                 // Disconnect follows RemovePrinter, so no further queue events reach this form
                 // while it closes.
@@ -235,15 +236,28 @@ namespace CLPrintMini
                 Program.TraceInfo(string.Concat(MsgConst.Msg_AlreadyPrinted, HasPrintFinished, MsgConst.Msg_ExitFunction), LogLevel.All);
                 return;
             }
-            if (IsPrintJobPrinted(printJob))
+            if (IsPrintJobPrinted(printJob) && SetPrintFinished())
             {
-                HasPrintFinished = true;
                 monitor.RemovePrinter(PrinterName);
                 monitor.Disconnect();
                 Program.TraceInfo(MsgConst.Msg_Printed, LogLevel.All);
                 runEndTest(true);
             }
             Program.TraceInfo(MsgConst.Msg_ExitFunction + "monitor_JobSpooled", LogLevel.All);
+        }
+
+        /// <summary>
+        /// Sets HasPrintFinished and tells whether this call was the one that set it. The monitor
+        /// events and the timer all end the print through it, so only one of them goes on.
+        /// </summary>
+        private bool SetPrintFinished()
+        {
+            lock (printFinishedLock)
+            {
+                bool wasFinished = HasPrintFinished;
+                HasPrintFinished = true;
+                return !wasFinished;
+            }
         }
 
         private void monitor_JobWritten(object sender, PrintJobEventArgs Event)
@@ -294,6 +308,7 @@ namespace CLPrintMini
             try
             {
                 Program.TraceInfo(MsgConst.Msg_Closing_Form, LogLevel.All);
+                checkTime.Stop();
                 Close();
                 Program.TraceInfo(MsgConst.Msg_FormClosed, LogLevel.All);
             }
