@@ -154,9 +154,20 @@ namespace CLPrintMini.Tests
             return int.Parse(job.Substring(job.LastIndexOf('-') + 1));
         }
 
+        /// <summary>CUPS rewrites a job's control file by renaming, so it can be gone for a moment.</summary>
         private static string ControlFile(int job)
         {
-            return Encoding.GetEncoding("ISO-8859-1").GetString(File.ReadAllBytes(string.Format("/var/spool/cups/c{0:D5}", job)));
+            for (int tries = 1; ; tries++)
+            {
+                try
+                {
+                    return Encoding.GetEncoding("ISO-8859-1").GetString(File.ReadAllBytes(string.Format("/var/spool/cups/c{0:D5}", job)));
+                }
+                catch (FileNotFoundException) when (tries < 50)
+                {
+                    Thread.Sleep(100);
+                }
+            }
         }
     }
 }
