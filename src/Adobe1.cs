@@ -110,10 +110,7 @@ namespace CLPrintMini
         private void Adobe1_Load(object sender, EventArgs e)
         {
             Program.TraceInfo("In Adobe1 Form Load", LogLevel.All);
-            string format = MsgConst.Msg_PathInfo;
-            object[] fileToPrint = new object[] { FileToPrint, FitAdobe, _printFromPage, _printToPage };
-            string str = string.Format(format, fileToPrint);
-            Program.TraceInfo(MsgConst.Msg_VariableAndValue + str, LogLevel.Debug);
+            Program.TraceInfo(MsgConst.Msg_VariableAndValue + string.Format(MsgConst.Msg_PathInfo, FileToPrint, FitAdobe, _printFromPage, _printToPage), LogLevel.Debug);
             // Without a file name, nothing is printed, and no monitor or timer is started. The form
             // closes once Load has returned.
             if (string.IsNullOrEmpty(FileToPrint))
@@ -128,8 +125,7 @@ namespace CLPrintMini
             pdfPrinter.src = FileToPrint;
             JobInfo.FileName = FileToPrint;
             JobInfo.User = Program.GetPrintUser();
-            string[] fileToPrint1 = new string[] { MsgConst.Msg_PrintingFile, FileToPrint, MsgConst.Msg_ForUser, JobInfo.User, MsgConst.Msg_MachineNamePrinter, Environment.MachineName, MsgConst.Msg_PrinterName, PrinterName };
-            Program.TraceInfo(string.Concat(fileToPrint1), LogLevel.All);
+            Program.TraceInfo(string.Concat(MsgConst.Msg_PrintingFile, FileToPrint, MsgConst.Msg_ForUser, JobInfo.User, MsgConst.Msg_MachineNamePrinter, Environment.MachineName, MsgConst.Msg_PrinterName, PrinterName), LogLevel.All);
             // The printer and job are registered before the print call, so events for the new job
             // are not missed.
             monitor.AddPrinter(PrinterName, JobInfo);
