@@ -329,9 +329,7 @@ namespace CLPrintMini
                 RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("Software\\Policies\\Adobe\\Acrobat Reader\\9.0\\FeatureLockDown", true);
                 if (registryKey != null)
                 {
-                    RegistryKey registryKey1 = Registry.CurrentUser.OpenSubKey("Software\\Policies\\Adobe\\Acrobat Reader", true);
-                    RegistryKey registryKey2 = registryKey1 ?? Registry.CurrentUser.CreateSubKey("Software\\Policies\\Adobe\\Acrobat Reader");
-                    registryKey = registryKey2;
+                    registryKey = Registry.CurrentUser.OpenSubKey("Software\\Policies\\Adobe\\Acrobat Reader", true) ?? Registry.CurrentUser.CreateSubKey("Software\\Policies\\Adobe\\Acrobat Reader");
                     if (registryKey != null)
                     {
                         registryKey.SetValue("DivertAllPrintsToLocalPrinter", 1);
@@ -340,9 +338,7 @@ namespace CLPrintMini
                 registryKey = Registry.CurrentUser.OpenSubKey("Software\\Adobe\\Acrobat Reader\\9.0\\FeatureLockDown", true);
                 if (registryKey != null)
                 {
-                    RegistryKey registryKey3 = Registry.CurrentUser.OpenSubKey("Software\\Adobe\\Acrobat Reader", true);
-                    RegistryKey registryKey4 = registryKey3 ?? Registry.CurrentUser.CreateSubKey("Software\\Adobe\\Acrobat Reader");
-                    registryKey = registryKey4;
+                    registryKey = Registry.CurrentUser.OpenSubKey("Software\\Adobe\\Acrobat Reader", true) ?? Registry.CurrentUser.CreateSubKey("Software\\Adobe\\Acrobat Reader");
                     if (registryKey != null)
                     {
                         registryKey.SetValue("DivertAllPrintsToLocalPrinter", 1);
@@ -351,9 +347,7 @@ namespace CLPrintMini
                 registryKey = Registry.CurrentUser.OpenSubKey("Software\\Adobe\\Acrobat Reader\\10.0\\FeatureLockDown", true);
                 if (registryKey != null)
                 {
-                    RegistryKey registryKey5 = Registry.CurrentUser.OpenSubKey("Software\\Adobe\\Acrobat Reader", true);
-                    RegistryKey registryKey6 = registryKey5 ?? Registry.CurrentUser.CreateSubKey("Software\\Adobe\\Acrobat Reader");
-                    registryKey = registryKey6;
+                    registryKey = Registry.CurrentUser.OpenSubKey("Software\\Adobe\\Acrobat Reader", true) ?? Registry.CurrentUser.CreateSubKey("Software\\Adobe\\Acrobat Reader");
                     if (registryKey != null)
                     {
                         registryKey.SetValue("DivertAllPrintsToLocalPrinter", 1);
@@ -362,9 +356,7 @@ namespace CLPrintMini
                 registryKey = Registry.CurrentUser.OpenSubKey("Software\\Adobe\\Acrobat Reader\\11.0\\FeatureLockDown", true);
                 if (registryKey != null)
                 {
-                    RegistryKey registryKey7 = Registry.CurrentUser.OpenSubKey("Software\\Adobe\\Acrobat Reader", true);
-                    RegistryKey registryKey8 = registryKey7 ?? Registry.CurrentUser.CreateSubKey("Software\\Adobe\\Acrobat Reader");
-                    registryKey = registryKey8;
+                    registryKey = Registry.CurrentUser.OpenSubKey("Software\\Adobe\\Acrobat Reader", true) ?? Registry.CurrentUser.CreateSubKey("Software\\Adobe\\Acrobat Reader");
                     if (registryKey != null)
                     {
                         registryKey.SetValue("DivertAllPrintsToLocalPrinter", 1);
@@ -375,9 +367,7 @@ namespace CLPrintMini
                 registryKey = Registry.CurrentUser.OpenSubKey("Software\\Adobe\\Adobe Acrobat\\DC\\FeatureLockDown", true);
                 if (registryKey != null)
                 {
-                    RegistryKey registryKey9 = Registry.CurrentUser.OpenSubKey("Software\\Adobe\\Adobe Acrobat", true);
-                    RegistryKey registryKey10 = registryKey9 ?? Registry.CurrentUser.CreateSubKey("Software\\Adobe\\Adobe Acrobat");
-                    registryKey = registryKey10;
+                    registryKey = Registry.CurrentUser.OpenSubKey("Software\\Adobe\\Adobe Acrobat", true) ?? Registry.CurrentUser.CreateSubKey("Software\\Adobe\\Adobe Acrobat");
                     if (registryKey != null)
                     {
                         registryKey.SetValue("DivertAllPrintsToLocalPrinter", 1);
@@ -388,9 +378,7 @@ namespace CLPrintMini
                 registryKey = Registry.CurrentUser.OpenSubKey("Software\\Adobe\\Adobe Acrobat\\DC\\FeatureLockDown", true);
                 if (registryKey != null)
                 {
-                    RegistryKey registryKey11 = Registry.CurrentUser.OpenSubKey("Software\\Adobe\\Acrobat Reader", true);
-                    RegistryKey registryKey12 = registryKey11 ?? Registry.CurrentUser.CreateSubKey("Software\\Adobe\\Acrobat Reader");
-                    registryKey = registryKey12;
+                    registryKey = Registry.CurrentUser.OpenSubKey("Software\\Adobe\\Acrobat Reader", true) ?? Registry.CurrentUser.CreateSubKey("Software\\Adobe\\Acrobat Reader");
                     if (registryKey != null)
                     {
                         registryKey.SetValue("DivertAllPrintsToLocalPrinter", 1);
