@@ -156,9 +156,9 @@ namespace CLPrintMini
         {
             Program.TraceInfo(MsgConst.Msg_EnterFunction + "IsPrintJobPrinted", LogLevel.All);
             // A job that is no longer spooling counts as printed.
-            bool flag = !printJob.Spooling;
-            Program.TraceInfo("has printed? " + flag + MsgConst.Msg_ExitFunction, LogLevel.All);
-            return flag;
+            bool hasPrinted = !printJob.Spooling;
+            Program.TraceInfo("has printed? " + hasPrinted + MsgConst.Msg_ExitFunction, LogLevel.All);
+            return hasPrinted;
         }
 
         private string PrintJobToString(PrintJobEventArgs Event)
