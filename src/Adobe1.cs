@@ -181,7 +181,7 @@ namespace CLPrintMini
                     str = str + MsgConst.Msg_Status + Event.PrintJob.StatusCode;
                     str = str + MsgConst.Msg_MachineNamePrinter + Event.PrintJob.MachineName;
                 }
-                catch (Exception exception)
+                catch (Exception)
                 {
                 }
             }
